@@ -23,11 +23,8 @@ namespace KNmRcocoBD.ServiceReference {
         [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
         object AS_DataRequest(string ProviderName, object[] Data);
         
-        /// <summary>
-        /// No known-type declaration, so a result holding an object[] is not covered by this
-        /// operation's attributes.
-        /// </summary>
         [System.ServiceModel.OperationContractAttribute(Action="http://valrevia/IKNmRcocoWCF/AS_GetProviderNames", ReplyAction="http://valrevia/IKNmRcocoWCF/AS_GetProviderNamesResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
         object AS_GetProviderNames();
         
         [System.ServiceModel.OperationContractAttribute(Action="http://valrevia/IKNmRcocoWCF/AS_GetParams", ReplyAction="http://valrevia/IKNmRcocoWCF/AS_GetParamsResponse")]
