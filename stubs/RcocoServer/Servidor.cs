@@ -10,6 +10,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using KNmRcocoBD.ServiceReference;
@@ -79,7 +80,8 @@ namespace RcocoServer
                 {
                     conexiones.Add(conexion);
                 }
-                _ = Task.Run(() => Atender(conexion));
+                // Each session blocks on its reads, so it gets its own thread, not a pool thread.
+                new Thread(() => Atender(conexion)) { IsBackground = true }.Start();
             }
         }
 
@@ -89,6 +91,8 @@ namespace RcocoServer
             {
                 using (conexion)
                 {
+                    // Records go out in small writes: without this each reply waits for a delayed ACK.
+                    conexion.NoDelay = true;
                     NetworkStream stream = conexion.GetStream();
                     LeerPreambulo(stream);
                     stream.WriteByte(0x0B);
