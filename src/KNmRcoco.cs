@@ -58,9 +58,10 @@ namespace KNmRcocoBD
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
             // Retry pattern shared by several methods: faults are raised to COM, lost connections
-            // and timeouts get one reconnect and one retry, and anything else is raised with its
-            // type name. An exception thrown by the retry inside a catch block is not handled by
-            // the sibling catches, so it leaves the method as the raw .NET exception.
+            // (and, in AS_GetRecords, timeouts) get one reconnect and one retry, and anything else
+            // is raised with its type name. An exception thrown by the retry inside a catch block
+            // is not handled by the sibling catches, so it leaves the method as the raw .NET
+            // exception.
             try
             {
                 object vDS = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
@@ -80,12 +81,10 @@ namespace KNmRcocoBD
                 if (vDS == null) return DBNull.Value;
                 return vDS;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
-                InicializaServer();
-                object vDS = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (vDS == null) return DBNull.Value;
-                return vDS;
+                // The server may already have applied the delta, so it is not sent again.
+                throw new COMException(ex.GetType().FullName + this.Message);
             }
             catch (Exception ex)
             {
@@ -515,8 +514,9 @@ namespace KNmRcocoBD
         }
 
         /// <summary>
-        /// Unlike the other business operations, SQL execution gets one reconnect and one retry,
-        /// reusing the same input array.
+        /// Unlike the other business operations, SQL execution gets one reconnect and one retry
+        /// after a lost connection, reusing the same input array. A timeout is not retried: the
+        /// server may already have run the statement.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -541,14 +541,9 @@ namespace KNmRcocoBD
                 pDataOUT = vDataOUT;
                 return vRes;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
-                InicializaServer();
-                object[] vDataIN = (object[])pDataIN;
-                object[] vDataOUT;
-                int vRes = com.EjecutarSQL(vDataIN, out vDataOUT, out pStError);
-                pDataOUT = vDataOUT;
-                return vRes;
+                throw new COMException(ex.GetType().FullName + "  " + this.Message);
             }
             catch (Exception ex)
             {

@@ -1,7 +1,9 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using KNmRcocoBD;
 using RcocoServer;
 using Xunit;
@@ -278,6 +280,34 @@ namespace KNmRcocoBD.Tests
             object vDatos;
             COMException ex = Assert.Throws<COMException>(() => noReintenta.Generic(new object[] { 1 }, out vDatos));
             Assert.Contains("El tiempo de inactividad ha sido superado", ex.Message);
+        }
+
+        /// <summary>
+        /// Makes the client's current channel give up after 200 ms, as if the server were slow.
+        /// </summary>
+        static void AcortarEspera(KNmRcoco cliente)
+        {
+            object com = typeof(KNmRcoco).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cliente);
+            ((IContextChannel)com).OperationTimeout = TimeSpan.FromMilliseconds(200);
+        }
+
+        [Fact]
+        public void TiempoAgotadoNoRepiteLoQueElServidorYaEjecuto()
+        {
+            KNmRcoco cliente = Conectar();
+            Sql(cliente, "CREATE TABLE lento_t (codigo INTEGER)");
+            // Each insert keeps the server busy well past the shortened wait.
+            Sql(cliente, "CREATE TRIGGER lento_tr AFTER INSERT ON lento_t BEGIN SELECT max(x) FROM (WITH RECURSIVE c(x) AS (SELECT 1 UNION ALL SELECT x + 1 FROM c WHERE x < 5000000) SELECT x FROM c); END");
+            AcortarEspera(cliente);
+            object vDatos;
+            string vError;
+            Assert.Throws<COMException>(() => cliente.EjecutarSQL(new object[] { "INSERT INTO lento_t VALUES (1)" }, out vDatos, out vError));
+            Assert.Equal(new object[] { new object[] { 1L } }, Sql(cliente, "SELECT count(*) FROM lento_t"));
+            AcortarEspera(cliente);
+            int vErrores;
+            object vOwner = null;
+            Assert.Throws<COMException>(() => cliente.AS_ApplyUpdates("lento_t", new object[] { new object[] { 2 } }, -1, out vErrores, ref vOwner));
+            Assert.Equal(new object[] { new object[] { 2L } }, Sql(cliente, "SELECT count(*) FROM lento_t"));
         }
 
         [Fact]
