@@ -291,6 +291,9 @@ namespace KNmRcocoBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            // The channel being replaced is released first.
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new ServiceWrapper<IRcocoWcfService>(valueA, valueB).Channel;
         }
 
