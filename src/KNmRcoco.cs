@@ -11,7 +11,7 @@ namespace KNmRcocoBD
     [Guid("36AF6DEB-0A85-44B7-AC54-376AF2E9E74F")]
     public interface IKNmRcoco
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();
@@ -29,8 +29,8 @@ namespace KNmRcocoBD
         object g_data_in;
         object g_data_out;
         string g_Txterror;
-        string g_valueA;
-        string g_valueB;
+        string g_host;
+        string g_port;
 
         public KNmRcoco()
         {
@@ -48,7 +48,7 @@ namespace KNmRcocoBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             if (this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new COMException(g_Txterror);
@@ -287,14 +287,14 @@ namespace KNmRcocoBD
         /// The values are kept so InicializaServer can rebuild the same channel after a connection
         /// loss. This must run before any other call, because every method uses com.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             // The channel being replaced is released first.
             if (com != null)
                 ((IClientChannel)com).Abort();
-            com = new ServiceWrapper<IRcocoWcfService>(valueA, valueB).Channel;
+            com = new ServiceWrapper<IRcocoWcfService>(host, port).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)
