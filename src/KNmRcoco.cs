@@ -102,7 +102,7 @@ namespace KNmRcocoBD
             if (Params is DBNull)
                 Params = "";
             object[] vrParams;
-            if (Params is object[] && !(Params is DBNull))
+            if (Params is object[])
             {
                 vrParams = (object[])Params;
             }
@@ -149,17 +149,17 @@ namespace KNmRcocoBD
         {
             // This cast runs outside the try block. A Data value that is neither DBNull nor
             // object[] therefore surfaces as InvalidCastException, not COMException.
-            object[] Data2;
+            object[] vData;
             if (!(Data is DBNull))
-                Data2 = (object[])Data;
+                vData = (object[])Data;
             else
             {
-                Data2 = new object[1];
-                Data2[0] = "";
+                vData = new object[1];
+                vData[0] = "";
             }
             try
             {
-                return com.AS_DataRequest(ProviderName, Data2);
+                return com.AS_DataRequest(ProviderName, vData);
             }
             catch (FaultException ex)
             {
@@ -168,7 +168,7 @@ namespace KNmRcocoBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                return com.AS_DataRequest(ProviderName, Data2);
+                return com.AS_DataRequest(ProviderName, vData);
             }
             catch (TimeoutException ex)
             {
@@ -314,11 +314,11 @@ namespace KNmRcocoBD
             {
                 g_data_in = p_data_in;
 
-                object[] Data2 =(object[])p_data_in;
-                object[] vData_;
-                int vResultado = com.ProgramLogin(Data2, out vData_, out p_txtError);
+                object[] vDataIN = (object[])p_data_in;
+                object[] vDataOUT;
+                int vResultado = com.ProgramLogin(vDataIN, out vDataOUT, out p_txtError);
 
-                p_data_out = vData_;
+                p_data_out = vDataOUT;
 
                 return vResultado;
             }
@@ -350,21 +350,21 @@ namespace KNmRcocoBD
         public int Generic(object pDataIN, out object pDataOUT)
         {
 
-            object[] Data2;
+            object[] vDataIN;
             // DBNull is sent as the one-element array { "" }. Any other non-array value fails the
             // cast outside the try block.
             if (pDataIN is DBNull)
             {
-                Data2 = new object[1];
-                Data2[0] = "";
+                vDataIN = new object[1];
+                vDataIN[0] = "";
             }
             else
-                Data2 = (object[])pDataIN;
+                vDataIN = (object[])pDataIN;
 
             try
             {
                 object[] vDataOUT;
-                int vres = com.Generic(Data2, out vDataOUT);
+                int vres = com.Generic(vDataIN, out vDataOUT);
                 pDataOUT = vDataOUT;
                 return vres;
             }
